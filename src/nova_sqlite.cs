@@ -247,7 +247,7 @@ public class sql
 						entries_exported++;
 						// The percentage is relative to the total row count taken just before, so
 						// progress is scaled by that earlier count.
-						x.ReportProgress((int)((100.0 / (count_of_taps-1)) * entries_exported));
+						x.ReportProgress((int)((100.0 / count_of_taps) * entries_exported));
 
 						// Cancellation is checked once per row, and files already copied remain in
 						// the target.

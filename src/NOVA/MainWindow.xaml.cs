@@ -325,7 +325,7 @@ namespace NOVA
 
                 // fit width
                 if (scalemode.Name == "inlay_fithor") {
-                    inlay_image.Height = (real_height * realratio);
+                    inlay_image.Height = (1360 / realratio);
                     inlay_image.Width = 1360;
                 }
 
@@ -952,7 +952,7 @@ namespace NOVA
             taskList.Add(app_config.dir_base);
             taskList.Add(app_config.export_dir);
             taskList.Add(export_worker);
-            taskList.Add(checkbox_fillspace.IsEnabled);
+            taskList.Add(checkbox_fillspace.IsChecked == true);
             export_worker.RunWorkerAsync(taskList);
         }
 
