@@ -110,6 +110,8 @@ public class configuration
 
 			string[] comPortNames = SerialPort.GetPortNames();
 			nova_comport = "None";
+			// A port left open by an earlier probe is released, so that it can be probed again.
+			if (nova_port != null) nova_port.Dispose();
 			nova_port = null;
 			nova_versionstring = "NOVA adapter not found";
 
@@ -154,7 +156,9 @@ public class configuration
 				}
 				catch
 				{
-					; // Error port, keep trying
+					// Error port: release it, keep trying
+					nova_port.Dispose();
+					nova_port = null;
 				}
 			}
 		}

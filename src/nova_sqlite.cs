@@ -314,7 +314,7 @@ public class sql
 							}
 							if (tape_index_in > 0 && counter_sides_per_game > 1)
 							{
-								side_postfix_out = side_postfix_out + "Side " + side_index_in;
+								side_postfix_out = (side_postfix_out + " Side " + side_index_in).TrimStart();
 							}
 						}
 						else

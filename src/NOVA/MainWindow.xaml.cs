@@ -958,14 +958,17 @@ namespace NOVA
 
         /// <summary>
         /// The port's stream is disposed so that a write blocked inside play_tapfile fails and the
-        /// task can reach its cancellation check.
+        /// task ends.
         /// </summary>
         private void button_nova_stop_Click(object sender, RoutedEventArgs e) {
             if (_cts != null) {
                 _cts.Cancel();
                 _cts.Dispose();
                 _cts = null;
-                app_config.nova_port.BaseStream.Dispose();
+                // after a playback that ended by itself the port is already closed
+                if (app_config.nova_port != null && app_config.nova_port.IsOpen) {
+                    app_config.nova_port.BaseStream.Dispose();
+                }
             }
             this.Dispatcher.InvokeAsync(() => nova_status.Content = "Playback ended. Select new file or offset to load...");
         }
@@ -1075,9 +1078,11 @@ namespace NOVA
         private void play_tapfile(string tap_file, uint offset, CancellationToken token, bool disable_leds) {
 
             int counter = 0;
-            // convert_pulsedata can return null when the file cannot be read. The Length access in
-            // the loop below would then throw inside the task.
+            // convert_pulsedata returns null when the file cannot be read; nothing is sent then.
             byte[] tap_file_parsed = convert_pulsedata(tap_file, offset);
+            if (tap_file_parsed == null) {
+                return;
+            }
 
             // prepare port and buffers
             if (!app_config.nova_port.IsOpen) {
@@ -1129,7 +1134,10 @@ namespace NOVA
                     app_config.nova_port.BaseStream.Write(tap_file_parsed, counter, last);
                     counter += last;
                 }
-                catch { }
+                // a failed write (port closed or device gone) ends the stream
+                catch {
+                    break;
+                }
 
                 // update the ui thread from the streaming thread
                 this.Dispatcher.InvokeAsync(() => UpdateTransferCounter(counter));
@@ -1142,10 +1150,13 @@ namespace NOVA
                 for (int x = 0; x < 500; x++) {
                     System.Threading.Thread.Sleep(10);
 
+                    // execute_tap and the Stop button may already have closed the port
                     if (token.IsCancellationRequested) {
-                        app_config.nova_port.ReadExisting();
-                        app_config.nova_port.DiscardOutBuffer();
-                        app_config.nova_port.Close();
+                        if (app_config.nova_port.IsOpen) {
+                            app_config.nova_port.ReadExisting();
+                            app_config.nova_port.DiscardOutBuffer();
+                            app_config.nova_port.Close();
+                        }
                         break;
                     }
                 }
