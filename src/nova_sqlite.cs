@@ -214,13 +214,13 @@ public class sql
 
 		// Argument layout is format, source base, target base, worker, and whether to keep spaces,
 		// in that order.
-		List<object> progress = e.Argument as List<object>;
+		List<object> arguments = e.Argument as List<object>;
 
-		string format = (string)progress[0];
-		string baseSource = (string)progress[1];
-		string baseTarget = (string)progress[2];
-		BackgroundWorker x = (BackgroundWorker)progress[3];
-		bool spaces = (bool)progress[4];
+		string format = (string)arguments[0];
+		string baseSource = (string)arguments[1];
+		string baseTarget = (string)arguments[2];
+		BackgroundWorker worker = (BackgroundWorker)arguments[3];
+		bool keep_spaces = (bool)arguments[4];
 
 		int entries_exported = 0;
 		int count_of_taps = 0;
@@ -247,14 +247,14 @@ public class sql
 						entries_exported++;
 						// The percentage is relative to the total row count taken just before, so
 						// progress is scaled by that earlier count.
-						x.ReportProgress((int)((100.0 / count_of_taps) * entries_exported));
+						worker.ReportProgress((int)((100.0 / count_of_taps) * entries_exported));
 
 						// Cancellation is checked once per row, and files already copied remain in
 						// the target.
-						if (x.CancellationPending)
+						if (worker.CancellationPending)
 						{
 							e.Cancel = true;
-							x.ReportProgress(0);
+							worker.ReportProgress(0);
 							return;
 						}
 
@@ -271,7 +271,7 @@ public class sql
 						string side_postfix_out;
 						long counter_media_per_game = 0;
 						long counter_sides_per_game = 0;
-						string final_fullpath;
+						string source_basepath;
 						string final_dest_path_full;
 
 						// This takes the text between the last '[' and the final character, which
@@ -337,7 +337,7 @@ public class sql
 						output_str = output_str.TrimEnd(' ');
 						output_str = output_str + ".tap";
 
-						if (spaces==false)
+						if (keep_spaces==false)
 						{
 							// Spaces are replaced after trimming, so a name never ends in an
 							// underscore that came from trailing spaces.
@@ -365,7 +365,7 @@ public class sql
 						{
 							// The base path without its extension is kept so the matching .idx
 							// file beside the image can be found.
-							final_fullpath = candidate_taps[j].Substring(0, candidate_taps[j].Length - (".tap").Length); //remove extension
+							source_basepath = candidate_taps[j].Substring(0, candidate_taps[j].Length - (".tap").Length); //remove extension
 							
 							if (sha256_in == NOVA.MainWindow.generate_sha256(candidate_taps[j]))
 							{
@@ -381,13 +381,13 @@ public class sql
 								{
 									// if the filename exists, append a number until a free name is found
 									int append_number = 1;
-									string sepparated_final_fullpath;
+									string separated_final_fullpath;
 									while (true)
 									{
-										sepparated_final_fullpath = final_dest_path_full.Substring(0, final_dest_path_full.Length - ".tap".Length);
-										sepparated_final_fullpath = sepparated_final_fullpath + "_a" + append_number;
+										separated_final_fullpath = final_dest_path_full.Substring(0, final_dest_path_full.Length - ".tap".Length);
+										separated_final_fullpath = separated_final_fullpath + "_a" + append_number;
 
-										if (File.Exists(sepparated_final_fullpath + ".tap") == false)
+										if (File.Exists(separated_final_fullpath + ".tap") == false)
 										{
 											break;
 										}
@@ -396,24 +396,24 @@ public class sql
 									}
 
 
-									File.Copy(final_fullpath + ".tap", sepparated_final_fullpath + ".tap");
-									if (File.Exists(final_fullpath + ".idx") == true)
+									File.Copy(source_basepath + ".tap", separated_final_fullpath + ".tap");
+									if (File.Exists(source_basepath + ".idx") == true)
 									{
 										// The index file is copied only if it exists, and it
 										// always takes the same base name as the copied image.
-										File.Copy(final_fullpath + ".idx", sepparated_final_fullpath + ".idx");
+										File.Copy(source_basepath + ".idx", separated_final_fullpath + ".idx");
 									}
 
 									break;
 
 								}
 
-								string sepparated_final_fullpath_only = final_dest_path_full.Substring(0, final_dest_path_full.Length - ".tap".Length);
+								string separated_final_fullpath_only = final_dest_path_full.Substring(0, final_dest_path_full.Length - ".tap".Length);
 
-								File.Copy(final_fullpath + ".tap", sepparated_final_fullpath_only + ".tap");
-								if (File.Exists(final_fullpath + ".idx") == true)
+								File.Copy(source_basepath + ".tap", separated_final_fullpath_only + ".tap");
+								if (File.Exists(source_basepath + ".idx") == true)
 								{
-									File.Copy(final_fullpath + ".idx", sepparated_final_fullpath_only + ".idx");
+									File.Copy(source_basepath + ".idx", separated_final_fullpath_only + ".idx");
 								}
 								// Only the first file matching the checksum is exported for each
 								// row.

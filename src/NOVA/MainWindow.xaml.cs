@@ -379,7 +379,7 @@ namespace NOVA
         // scripting that interacts with game list
         private void taplistbox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e) {
 
-            string basedir = null;
+            string gamedir = null;
             idx_grid.Items.Clear();
 
             // do nothing if listbox is empty or no valid entry has been selected
@@ -390,11 +390,11 @@ namespace NOVA
 
             // get root dir
             if (game_listbox.SelectedIndex != -1) {
-                basedir = ((gameentry)game_listbox.SelectedItem).game_path;
+                gamedir = ((gameentry)game_listbox.SelectedItem).game_path;
             }
 
             // load cassette_image
-            string tapscan = app_config.dir_base + basedir + @"\Extras\" + ((tapentry)tap_listbox.SelectedItem).cassette_scan;
+            string tapscan = app_config.dir_base + gamedir + @"\Extras\" + ((tapentry)tap_listbox.SelectedItem).cassette_scan;
             if (File.Exists(tapscan)) {
                 BitmapImage mySource = new BitmapImage();
                 mySource.BeginInit();
@@ -427,9 +427,9 @@ namespace NOVA
                         string filename = null;
 
                         // get a token ignoring whitespace at beginning and any comments
-                        int hash = linetoread.IndexOf(";");
-                        if (hash >= 0) {
-                            linetoread = linetoread.Substring(0, hash);
+                        int comment_start = linetoread.IndexOf(";");
+                        if (comment_start >= 0) {
+                            linetoread = linetoread.Substring(0, comment_start);
                         }
 
                         linetoread = linetoread.Trim();
@@ -584,7 +584,7 @@ namespace NOVA
             if (app_config.use_nova == 1) {
 
                 // set variable for path first
-                string game_path = ((tapentry)tap_listbox.SelectedItem).full_path;
+                string tap_path = ((tapentry)tap_listbox.SelectedItem).full_path;
                 // A tape chosen from the tape list is always streamed from byte 20 of the file.
                 uint offset = 20;
                 bool leds_disabled = false;
@@ -612,16 +612,16 @@ namespace NOVA
                 // The task is created but not started. It starts right away only with auto play;
                 // otherwise button_nova_start_Click starts it while its status is still Created.
                 _cts = new System.Threading.CancellationTokenSource();
-                tap_streamer = new Task(() => this.play_tapfile(game_path, offset, _cts.Token, leds_disabled), _cts.Token, TaskCreationOptions.LongRunning);
+                tap_streamer = new Task(() => this.play_tapfile(tap_path, offset, _cts.Token, leds_disabled), _cts.Token, TaskCreationOptions.LongRunning);
                 if (nova_auto_play.IsChecked == true) { tap_streamer.Start(); }
                 else { this.Dispatcher.InvokeAsync(() => nova_status.Content = "Tape image loaded"); }
             }
             else { 
             
-                string game_path = ((tapentry)tap_listbox.SelectedItem).full_path;
+                string tap_path = ((tapentry)tap_listbox.SelectedItem).full_path;
 
                 try {
-                    System.Diagnostics.Process.Start(app_config.emulator, "\"" + game_path + "\"");
+                    System.Diagnostics.Process.Start(app_config.emulator, "\"" + tap_path + "\"");
                 }
                 catch {
                     MessageBox.Show("Unable to execute TAP. Did you specify incorrect path to emulator?", "Error!", MessageBoxButton.OK);
@@ -657,7 +657,7 @@ namespace NOVA
             }
 
             // set variable for path first
-            string game_path = ((tapentry)tap_listbox.SelectedItem).full_path;
+            string tap_path = ((tapentry)tap_listbox.SelectedItem).full_path;
             // An offset from the index file is used as the start byte for convert_pulsedata, in
             // place of 20.
             uint offset = (uint)((indexentry)idx_grid.SelectedItem).tap_offset;              // set offset
@@ -677,7 +677,7 @@ namespace NOVA
             }
 
             _cts = new System.Threading.CancellationTokenSource();
-            tap_streamer = new System.Threading.Tasks.Task(() => this.play_tapfile(game_path, offset, _cts.Token, disable_leds), _cts.Token, TaskCreationOptions.LongRunning);
+            tap_streamer = new System.Threading.Tasks.Task(() => this.play_tapfile(tap_path, offset, _cts.Token, disable_leds), _cts.Token, TaskCreationOptions.LongRunning);
             if (nova_auto_play.IsChecked == true) { tap_streamer.Start(); }
             else { this.Dispatcher.InvokeAsync(() => nova_status.Content = String.Format("Tape image loaded at offset 0x{0:X8}", offset)); }
 
@@ -709,12 +709,12 @@ namespace NOVA
         }
 
         private void file_drop(object sender, System.Windows.DragEventArgs e) {
-            var texta = (TextBox)sender;
+            var textbox = (TextBox)sender;
 
             if (e.Data.GetDataPresent(DataFormats.FileDrop)) {
                 var paths = (string[])e.Data.GetData(DataFormats.FileDrop);
                 // Only the first of several dropped files is used.
-                texta.Text = paths[0];
+                textbox.Text = paths[0];
             }
 
             // update config after drag'n'drop
@@ -996,8 +996,8 @@ namespace NOVA
 
             // overall configuration
             nova_stream ns = new nova_stream { tap_file = file_path };                        // load file
-            byte[] push;                    // array to hold parsed data
-            UInt16 tap_length = 0;          // length of pulse for push
+            byte[] tap_data;                // bytes read from the .tap file
+            UInt16 tap_length = 0;          // length of pulse for timer_stream
             UInt32 total_msduration = 0;    // temporary values, rounded durations
             byte data_length;               // to be obtained from loaded byte array
             // Each .tap pulse unit becomes 8 timer ticks, and this factor stretches them by about
@@ -1007,11 +1007,11 @@ namespace NOVA
             // Reading starts at the caller's byte offset. execute_tap passes 20, and index entries
             // pass their own offset, so the caller decides where pulse data begins.
             uint pos = offset;              // start reading at offset
-            List<byte> tap_file = new List<byte>();
+            List<byte> timer_stream = new List<byte>();
 
             // open file into tapped byte array
             try {
-                push = File.ReadAllBytes(ns.tap_file);
+                tap_data = File.ReadAllBytes(ns.tap_file);
             }
             catch {
                 MessageBox.Show("Unable to open .tap file", "Error!", System.Windows.MessageBoxButton.OK);
@@ -1020,51 +1020,51 @@ namespace NOVA
 
             // add lead-in of 16 maximum length pulses
             for (int lead_in = 0; lead_in < 16; lead_in++) {
-                tap_file.Add(0xFF);
-                tap_file.Add(0xFF);
+                timer_stream.Add(0xFF);
+                timer_stream.Add(0xFF);
             }
 
             // convert pulse lengths to timer values
-            while (pos < push.Length) {
+            while (pos < tap_data.Length) {
 
-                data_length = push[pos++];
+                data_length = tap_data[pos++];
                 if (data_length != 0) {
                     // A non-zero byte is a short pulse. For example, 0x30 = 48 gives 48 * 8 = 384,
                     // and 384 * 1.0149729 = 389.75, which truncates to 389 (0x0185) and is written
                     // as 0x85, 0x01.
                     tap_length = (UInt16)(data_length * 8 * div_ratio);
-                    tap_file.Add((byte)(tap_length << 0));
-                    tap_file.Add((byte)(tap_length >> 8));
+                    timer_stream.Add((byte)(tap_length << 0));
+                    timer_stream.Add((byte)(tap_length >> 8));
                 }
                 else {
                     // A zero byte marks a long pulse. The next three bytes are a 24-bit
                     // little-endian length, which is scaled by the same ratio. A file that ends
-                    // inside these three bytes makes push[pos++] throw.
-                    total_msduration = push[pos++];
-                    total_msduration |= ((UInt32)(push[pos++] << 8));
-                    total_msduration |= ((UInt32)(push[pos++] << 16));
+                    // inside these three bytes makes tap_data[pos++] throw.
+                    total_msduration = tap_data[pos++];
+                    total_msduration |= ((UInt32)(tap_data[pos++] << 8));
+                    total_msduration |= ((UInt32)(tap_data[pos++] << 16));
                     total_msduration = (UInt32)(total_msduration * div_ratio);
 
                     // A scaled length above 16 bits is split into full 0xFFFF pulses plus a
                     // remainder. For example, 150000 scales to 152245, which is written as 65535,
                     // 65535, 21175.
                     while (total_msduration >= 65535) {
-                        tap_file.Add(0xFF);
-                        tap_file.Add(0xFF);
+                        timer_stream.Add(0xFF);
+                        timer_stream.Add(0xFF);
                         total_msduration -= 65535;
                     }
 
-                    tap_file.Add((byte)(total_msduration << 0));
-                    tap_file.Add((byte)(total_msduration >> 8));
+                    timer_stream.Add((byte)(total_msduration << 0));
+                    timer_stream.Add((byte)(total_msduration >> 8));
                 }
             }
 
             // add two trailing 0x00 at the end of file
-            tap_file.Add((byte)0);
-            tap_file.Add((byte)0);
+            timer_stream.Add((byte)0);
+            timer_stream.Add((byte)0);
 
             // return file as byte array
-            return tap_file.ToArray();
+            return timer_stream.ToArray();
         }
 
         // calculate sha2-256 hash of a file
