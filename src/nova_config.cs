@@ -82,7 +82,6 @@ public class configuration
 			//Display a warning if no configuration file was found
 			MessageBox.Show("Failed to load config file. Creating blank\nconfig.cfg in the application folder.", "Info!", MessageBoxButton.OK);
 
-			config_file = null;
 			return false;
 		}
 
@@ -129,7 +128,7 @@ public class configuration
 					if (nova_port != null && nova_port.IsOpen == true)
 					{
 						nova_port.ReadTimeout = 100;
-						nova_port.WriteTimeout = -1;
+						nova_port.WriteTimeout = SerialPort.InfiniteTimeout;
 						// Any bytes already waiting are discarded so the reply line comes only
 						// from the probe below.
 						nova_port.ReadExisting();

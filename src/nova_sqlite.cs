@@ -230,13 +230,13 @@ public class sql
 		using (SQLiteConnection connection = new SQLiteConnection(db))
 		{
 			connection.Open();																		//Open connection
-			using (SQLiteCommand command = new SQLiteCommand(String.Format("SELECT count(tap_id) from taps"), connection))
+			using (SQLiteCommand command = new SQLiteCommand("SELECT count(tap_id) from taps", connection))
 
 			{
 				count_of_taps = Convert.ToInt32(command.ExecuteScalar());
 			}
 
-			using (SQLiteCommand command = new SQLiteCommand(String.Format("SELECT * FROM taps LEFT JOIN games on taps.game_id=games.id"), connection))
+			using (SQLiteCommand command = new SQLiteCommand("SELECT * FROM taps LEFT JOIN games on taps.game_id=games.id", connection))
 
 			{
 				using (SQLiteDataReader dr = command.ExecuteReader())								//Execute SQL command

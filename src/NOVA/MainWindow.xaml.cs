@@ -370,10 +370,9 @@ namespace NOVA
             inlay_image.Source = mySource;
 
             // size inlay in accordance with userprefs and general scale controls
-            adjust_inlaysize((BitmapImage)inlay_image.Source);
+            adjust_inlaysize(mySource);
             inlay_image.SnapsToDevicePixels = true;
             inlay_image.UseLayoutRounding = true;
-            mySource = null;
         }
 
         // scripting that interacts with game list
@@ -405,7 +404,6 @@ namespace NOVA
                 mySource.CacheOption = BitmapCacheOption.OnLoad;
                 mySource.EndInit();
                 cassette_image.Source = mySource;
-                mySource = null;
             }
 
             // add loading scheme
@@ -496,7 +494,6 @@ namespace NOVA
                 mySource.CacheOption = BitmapCacheOption.OnLoad;
                 mySource.EndInit();
                 front_image.Source = mySource;
-                mySource = null;
 
             }
 
@@ -542,8 +539,7 @@ namespace NOVA
             }
 
             // obtain tap data
-            sql ingamedb;
-            ingamedb = new sql(app_config.sqlite_db);
+            sql ingamedb = new sql(app_config.sqlite_db);
 
             if (game_listbox.SelectedIndex >= 0) {
                 ingamedb.create_taplist(tap_listbox, (int)((gameentry)game_listbox.SelectedItem).game_id, app_config.dir_base + ((gameentry)game_listbox.SelectedItem).game_path);
@@ -893,7 +889,7 @@ namespace NOVA
             // dummy entries
             if (label_filestring == null) {
                 return;
-            };
+            }
             string game_title = "Commando";
             string game_year = "1985";
             string game_pub = "Elite Systems Ltd";
@@ -902,8 +898,7 @@ namespace NOVA
             string game_cat = "942";
 
             // create new filepath based on current string entered
-            string strPattern = null;
-            strPattern = textbox_filestring.Text;
+            string strPattern = textbox_filestring.Text;
             strPattern = strPattern.Replace("%1",game_title);
             strPattern = strPattern.Replace("%2",game_year);
             strPattern = strPattern.Replace("%3",game_pub);
@@ -913,18 +908,18 @@ namespace NOVA
             strPattern += ".tap";
 
             if (checkbox_fillspace.IsChecked == false) {
-                strPattern = strPattern.Replace(" ","_");;
+                strPattern = strPattern.Replace(" ","_");
             }
             // A WPF Label treats a single underscore as an access-key marker. Doubling it makes
             // underscores display literally.
-            label_filestring.Content = strPattern.Replace("_","__");;
+            label_filestring.Content = strPattern.Replace("_","__");
         }
         private void completed_export(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e) {
             button_export_taps.IsEnabled = true;
             button_export_cancel.IsEnabled = false;
         }
         private void updateprogress_export(object sender, System.ComponentModel.ProgressChangedEventArgs e) {
-            export_progressbar.Value = (Double)e.ProgressPercentage;
+            export_progressbar.Value = e.ProgressPercentage;
         }
         private void onclick_button_export_taps(object sender, RoutedEventArgs e) {
             // An empty path, a lone backslash or a folder that does not exist stops the export
@@ -1060,8 +1055,8 @@ namespace NOVA
             }
 
             // add two trailing 0x00 at the end of file
-            timer_stream.Add((byte)0);
-            timer_stream.Add((byte)0);
+            timer_stream.Add(0);
+            timer_stream.Add(0);
 
             // return file as byte array
             return timer_stream.ToArray();
@@ -1103,7 +1098,7 @@ namespace NOVA
             app_config.nova_port.Write(new Byte[] { 0x00, 0xff }, 0, 2);
 
             // get response to confirm reset
-            var response = app_config.nova_port.ReadLine();
+            app_config.nova_port.ReadLine();
 
             // set LED flashing
             if (disable_leds == true) {
@@ -1113,7 +1108,6 @@ namespace NOVA
                 app_config.nova_port.Write(new Byte[] { 0x00, 0x41 }, 0, 2);
             }
 
-            int size = app_config.nova_port.WriteBufferSize;
             int last = 0;
 
             // stream file in blocks of 4096 bytes
@@ -1179,7 +1173,7 @@ namespace NOVA
         {
                 // Every pulse is two bytes in the stream, so the byte count is halved. For
                 // example, 8192 bytes sent reads as 4096 pulses.
-                nova_status.Content = "Playback in progress. " + (int)(bytestransferred / 2) + " pulses transferred...";
+                nova_status.Content = "Playback in progress. " + bytestransferred / 2 + " pulses transferred...";
         }
 
         private void checkbox_underscores_filenames_Checked(object sender, System.Windows.RoutedEventArgs e) {
